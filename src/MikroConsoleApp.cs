@@ -127,9 +127,12 @@ namespace MikroConsoleApp
             Logout();
 
             WriteLine("Releasing com object.", LogFile, true);
-            // The COM object is released and finalizers drained so the session is let go before
-            // the process exits.
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(MikroClass);
+            // A COM object is released and finalizers drained so the session is let go before
+            // the process exits; an object that is no COM object is not released.
+            if (System.Runtime.InteropServices.Marshal.IsComObject(MikroClass))
+            {
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(MikroClass);
+            }
             MikroClass = null;
             WriteLine("Waiting for Pending Finalizers.", LogFile, true);
             GC.WaitForPendingFinalizers();
