@@ -10,7 +10,7 @@ namespace MikroConsoleApp
     /// .xml extension, and t or d. Every outcome writes one JSON object from result to stdout,
     /// except when the import mode is neither t nor d, which writes nothing.
     /// </summary>
-    internal static class Module1
+    internal static class Program
     {
         static myeDB.myeMainClass MikroClass;
         static bool isLogged = false;
