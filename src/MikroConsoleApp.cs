@@ -15,9 +15,9 @@ namespace MikroConsoleApp
         static myeDB.myeMainClass MikroClass;
         static bool isLogged = false;
         static bool isRecordMade = false;
-        static bool hasResponsed = false;
+        static bool hasResponse = false;
         static string base64Response;
-        static string XmlFilename, ShortInputFilename, InputFilename, OutputFilename, ErrorFilename, LogFile, CurrentDirectory;
+        static string BaseFilename, ShortInputFilename, InputFilename, OutputFilename, ErrorFilename, LogFile, CurrentDirectory;
 
         /// <summary>
         /// file is left empty except on success, where it holds the Base64 result. Each call writes
@@ -45,11 +45,11 @@ namespace MikroConsoleApp
 
             ShortInputFilename = args[3];
             LogFile = Path.Combine(CurrentDirectory, "MikroConsoleApp.Log");
-            XmlFilename = Path.Combine(CurrentDirectory, ShortInputFilename);
+            BaseFilename = Path.Combine(CurrentDirectory, ShortInputFilename);
             WriteLine("Current directory is " + CurrentDirectory, LogFile, true);
-            InputFilename = XmlFilename + ".xml";
-            OutputFilename = XmlFilename + "_result.xml";
-            ErrorFilename = XmlFilename + "_error.txt";
+            InputFilename = BaseFilename + ".xml";
+            OutputFilename = BaseFilename + "_result.xml";
+            ErrorFilename = BaseFilename + "_error.txt";
 
             // Stale error and result files are removed first so leftovers from an earlier run
             // aren't mistaken for this run's output; a failed delete is ignored.
@@ -88,7 +88,7 @@ namespace MikroConsoleApp
 
             // Backslashes are doubled only after the existence check, so File.Exists saw the real
             // path. From here on InputFilename and OutputFilename are only passed to the COM
-            // import calls; the cleanup below rebuilds the undoubled paths from XmlFilename.
+            // import calls; the cleanup below rebuilds the undoubled paths from BaseFilename.
             InputFilename = InputFilename.Replace("\\", "\\\\");
             OutputFilename = OutputFilename.Replace("\\", "\\\\");
 
@@ -102,21 +102,21 @@ namespace MikroConsoleApp
                 return;
             }
             isRecordMade = false;
-            hasResponsed = false;
+            hasResponse = false;
             Record(args[4].ToLower());
 
             // The result file is read and deleted before Logout, but the 200 or 201 JSON is
             // printed only inside Logout, so its status can report the logout outcome.
             if (isRecordMade)
             {
-                File.Delete(XmlFilename + ".xml");
-                if (File.Exists(XmlFilename + "_result.xml"))
+                File.Delete(BaseFilename + ".xml");
+                if (File.Exists(BaseFilename + "_result.xml"))
                 {
-                    // hasResponsed marks that a Base64 payload is waiting for Logout to print; it
+                    // hasResponse marks that a Base64 payload is waiting for Logout to print; it
                     // is set only when the result file exists.
-                    hasResponsed = true;
-                    base64Response = Convert.ToBase64String(File.ReadAllBytes(XmlFilename + "_result.xml"));
-                    File.Delete(XmlFilename + "_result.xml");
+                    hasResponse = true;
+                    base64Response = Convert.ToBase64String(File.ReadAllBytes(BaseFilename + "_result.xml"));
+                    File.Delete(BaseFilename + "_result.xml");
                 }
                 else
                 {
@@ -195,7 +195,7 @@ namespace MikroConsoleApp
                     WriteLine("Tablo veya evrak tercihi yapılmadı.", ErrorFilename, false);
                     WriteLine("Tablo veya evrak tercihi yapılmadı.", LogFile, true);
                     // Leaves isRecordMade false and prints no JSON, so Main goes straight to
-                    // Logout, and with hasResponsed false, Logout prints nothing either.
+                    // Logout, and with hasResponse false, Logout prints nothing either.
                     return;
                 }
 
@@ -233,14 +233,14 @@ namespace MikroConsoleApp
                     WriteLine("Çıkış başarılı.", LogFile, true);
                     // Success JSON is printed only when a payload is waiting; failures were
                     // already reported earlier in the run.
-                    if (hasResponsed)
+                    if (hasResponse)
                     {
                         response(200, "Success.", base64Response);
                     }
                 }
                 else
                 {
-                    if (hasResponsed)
+                    if (hasResponse)
                     {
                         response(201, "Xml imported. But logout failed.", base64Response);
                     }
@@ -249,7 +249,7 @@ namespace MikroConsoleApp
             }
             catch (Exception e)
             {
-                if (hasResponsed)
+                if (hasResponse)
                 {
                     response(201, "Xml imported. But logout failed." + e.Message, base64Response);
                 }
