@@ -177,17 +177,17 @@ namespace MikroConsoleApp
         public static void Record(string arg)
         {
             int RecordResult;
-            string str = "";
+            string recordType = "";
             try
             {
                 if (arg == "t")
                 {
-                    str = "Tablo";
+                    recordType = "Tablo";
                     RecordResult = MikroClass.ImportXML2(InputFilename, OutputFilename);
                 }
                 else if (arg == "d")
                 {
-                    str = "Evrak";
+                    recordType = "Evrak";
                     RecordResult = MikroClass.EvrakImportXML2(InputFilename, "", OutputFilename);
                 }
                 else
@@ -204,20 +204,20 @@ namespace MikroConsoleApp
                 if (RecordResult == 0)
                 {
                     isRecordMade = true;
-                    WriteLine(str + " kayıt başarılı.", LogFile, true);
+                    WriteLine(recordType + " kayıt başarılı.", LogFile, true);
                 }
                 else
                 {
                     response(500, "Import error.");
-                    WriteLine(str + " kayıt başarılı olmadı." + ErrorToString(RecordResult), ErrorFilename, false);
-                    WriteLine(str + " kayıt başarılı olmadı." + ErrorToString(RecordResult), LogFile, true);
+                    WriteLine(recordType + " kayıt başarılı olmadı." + ErrorToString(RecordResult), ErrorFilename, false);
+                    WriteLine(recordType + " kayıt başarılı olmadı." + ErrorToString(RecordResult), LogFile, true);
                 }
             }
             catch (Exception e)
             {
                 response(500, "Import error." + e.Message);
-                WriteLine(str + " kayıt esnasında hata oluştu." + e.Message, ErrorFilename, false);
-                WriteLine(str + " kayıt esnasında hata oluştu." + e.Message, LogFile, true);
+                WriteLine(recordType + " kayıt esnasında hata oluştu." + e.Message, ErrorFilename, false);
+                WriteLine(recordType + " kayıt esnasında hata oluştu." + e.Message, LogFile, true);
             }
         }
 
