@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using Newtonsoft.Json;
 
 namespace MikroConsoleApp
@@ -37,7 +36,7 @@ namespace MikroConsoleApp
 
             // With a wrong count the log file is not yet set, so only the JSON usage text is
             // produced.
-            if (args.Count() != 5)
+            if (args.Length != 5)
             {
                 response(400, "MikroConsoleApp.exe database username password filename t(table) / d(document).");
                 return;
@@ -146,10 +145,9 @@ namespace MikroConsoleApp
 
             try
             {
-                int LoginResult;
                 // The current calendar year is passed as the working year, so a run near a year
                 // boundary picks the year from the clock.
-                LoginResult = MikroClass.LogIn(database, DateTime.Now.Year, username, password);
+                int LoginResult = MikroClass.LogIn(database, DateTime.Now.Year, username, password);
                 // A return of -1 means success here, unlike Record, where 0 means success.
                 if (LoginResult == -1)
                 {
@@ -225,8 +223,7 @@ namespace MikroConsoleApp
         {
             try
             {
-                int LogoutResult;
-                LogoutResult = MikroClass.LogOff();
+                int LogoutResult = MikroClass.LogOff();
                 if (LogoutResult == -1)
                 {
                     isLogged = false;
@@ -279,8 +276,7 @@ namespace MikroConsoleApp
                 {
                     // Seeking to the current length turns OpenOrCreate into an append without
                     // truncating what's there.
-                    long tmp = fs.Length;
-                    fs.Seek(tmp, SeekOrigin.Begin);
+                    fs.Seek(fs.Length, SeekOrigin.Begin);
                     byte[] buffer = System.Text.Encoding.UTF8.GetBytes(Line);
                     fs.Write(buffer, 0, buffer.Length);
                     fs.Flush();
@@ -300,9 +296,7 @@ namespace MikroConsoleApp
         private static string ErrorToString(int Error_Number)
         {
 
-            string errorText = "";
-
-            errorText = errorText + "Kod:" + Error_Number.ToString() + ".";
+            string errorText = "Kod:" + Error_Number.ToString() + ".";
 
             switch (Error_Number)
             {
